@@ -65,26 +65,26 @@ namespace PelraNix
                 if (
                     (
                      (
-                        filename.IndexOf(installPath + "httpd\\conf\\") == 0
+                        realfilename.IndexOf(installPath + "httpd\\conf\\") == 0
                         ||
-                        filename.IndexOf(installPath + "php\\php.ini") == 0
+                        realfilename.IndexOf(installPath + "php\\php.ini") == 0
                         ||
-                        filename.IndexOf(installPath + "php\\extras\\") == 0
+                        realfilename.IndexOf(installPath + "php\\extras\\") == 0
                      )
                      &&
                      (
-                       (!filename.EndsWith(".crt"))
-                      &&(!filename.EndsWith(".ca-bundle"))
-                      &&(!filename.EndsWith(".pem"))
-                      &&(!filename.EndsWith(".key"))
-                      &&(!filename.EndsWith(".exe"))
-                      &&(!filename.EndsWith(".bin"))
+                       (!realfilename.EndsWith(".crt"))
+                      &&(!realfilename.EndsWith(".ca-bundle"))
+                      &&(!realfilename.EndsWith(".pem"))
+                      &&(!realfilename.EndsWith(".key"))
+                      &&(!realfilename.EndsWith(".exe"))
+                      &&(!realfilename.EndsWith(".bin"))
                      )
                     )
                     ||
                     (
-                             (filename.EndsWith("\\php.ini"))
-                        ||   (filename.EndsWith("\\.htaccess"))
+                             (realfilename.EndsWith("\\php.ini"))
+                        ||   (realfilename.EndsWith("\\.htaccess"))
                     )
                     )
                 {

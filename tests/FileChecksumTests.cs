@@ -59,6 +59,15 @@ namespace PelraNix.Tests
         }
 
         [Fact]
+        public void ConfigFileGivenWithForwardSlashesIsRewrittenToo()
+        {
+            string otherPath = NewInstallPath();
+            WriteConfigFiles(installPath);
+            WriteConfigFiles(otherPath);
+            Assert.Equal(new FileChecksum(installPath + "php\\php.ini", installPath).checksum, new FileChecksum((otherPath + "php\\php.ini").Replace("\\", "/"), otherPath).checksum);
+        }
+
+        [Fact]
         public void DbUpdateLastIsChecksummedAsDbUpdate()
         {
             File.WriteAllText(installPath + "www\\dbupdate.sql.last", "select 1;");
