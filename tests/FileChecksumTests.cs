@@ -10,6 +10,7 @@ namespace PelraNix.Tests
     {
         private string cacheFile = frmMain.getInstallPath() + "\\filechecksumcache.bin";
         private string installPath = NewInstallPath();
+        private string otherPath = NewInstallPath();
 
         public FileChecksumTests()
         {
@@ -21,6 +22,7 @@ namespace PelraNix.Tests
         {
             File.Delete(cacheFile);
             Directory.Delete(installPath, true);
+            Directory.Delete(otherPath, true);
         }
 
         private static string NewInstallPath()
@@ -50,7 +52,6 @@ namespace PelraNix.Tests
         [Fact]
         public void ConfigFileChecksumsAlikeInTwoInstallFoldersButKeyIsNotRewritten()
         {
-            string otherPath = NewInstallPath();
             WriteConfigFiles(installPath);
             WriteConfigFiles(otherPath);
             foreach (string name in new string[] { "httpd\\conf\\httpd.conf", "php\\php.ini" })
@@ -61,7 +62,6 @@ namespace PelraNix.Tests
         [Fact]
         public void ConfigFileGivenWithForwardSlashesIsRewrittenToo()
         {
-            string otherPath = NewInstallPath();
             WriteConfigFiles(installPath);
             WriteConfigFiles(otherPath);
             Assert.Equal(new FileChecksum(installPath + "php\\php.ini", installPath).checksum, new FileChecksum((otherPath + "php\\php.ini").Replace("\\", "/"), otherPath).checksum);
