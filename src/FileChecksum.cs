@@ -35,6 +35,7 @@ namespace PelraNix
         {
             this.filename = filename.Replace("/","\\").Replace("\\\\","\\");
             this.realfilename = this.filename;
+            filename = this.realfilename;
             if (this.filename == installPath + "www\\dbupdate.sql.last")
                 this.filename = installPath + "www\\dbupdate.sql";
 
@@ -65,26 +66,26 @@ namespace PelraNix
                 if (
                     (
                      (
-                        realfilename.IndexOf(installPath + "httpd\\conf\\") == 0
+                        filename.IndexOf(installPath + "httpd\\conf\\") == 0
                         ||
-                        realfilename.IndexOf(installPath + "php\\php.ini") == 0
+                        filename.IndexOf(installPath + "php\\php.ini") == 0
                         ||
-                        realfilename.IndexOf(installPath + "php\\extras\\") == 0
+                        filename.IndexOf(installPath + "php\\extras\\") == 0
                      )
                      &&
                      (
-                       (!realfilename.EndsWith(".crt"))
-                      &&(!realfilename.EndsWith(".ca-bundle"))
-                      &&(!realfilename.EndsWith(".pem"))
-                      &&(!realfilename.EndsWith(".key"))
-                      &&(!realfilename.EndsWith(".exe"))
-                      &&(!realfilename.EndsWith(".bin"))
+                       (!filename.EndsWith(".crt"))
+                      &&(!filename.EndsWith(".ca-bundle"))
+                      &&(!filename.EndsWith(".pem"))
+                      &&(!filename.EndsWith(".key"))
+                      &&(!filename.EndsWith(".exe"))
+                      &&(!filename.EndsWith(".bin"))
                      )
                     )
                     ||
                     (
-                             (realfilename.EndsWith("\\php.ini"))
-                        ||   (realfilename.EndsWith("\\.htaccess"))
+                             (filename.EndsWith("\\php.ini"))
+                        ||   (filename.EndsWith("\\.htaccess"))
                     )
                     )
                 {
