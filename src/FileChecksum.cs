@@ -221,24 +221,31 @@ namespace PelraNix
                 return;
             }
             BinaryReader br = new BinaryReader(fs);
-            if (br.ReadString() != fileheader)
+            try
             {
-                br.Close();
-                fs.Close();
-                return;
-            }
-            int count = br.ReadInt32();
+                if (br.ReadString() != fileheader)
+                {
+                    br.Close();
+                    fs.Close();
+                    return;
+                }
+                int count = br.ReadInt32();
 
-            for (int n = 0; n < count; n++)
+                for (int n = 0; n < count; n++)
+                {
+                    CachedDataObj cdo;
+                    cdo.filename = br.ReadString();
+                    cdo.realfilename = br.ReadString();
+                    cdo.checksum = br.ReadString();
+                    cdo.mtime = new DateTime(br.ReadInt64());
+                    cdo.filesize = br.ReadInt64();
+                    if (!Cache.ContainsKey(cdo.filename))
+                        Cache.Add(cdo.filename, cdo);
+                }
+            }
+            catch (EndOfStreamException ex)
             {
-                CachedDataObj cdo;
-                cdo.filename = br.ReadString();
-                cdo.realfilename = br.ReadString();
-                cdo.checksum = br.ReadString();
-                cdo.mtime = new DateTime(br.ReadInt64());
-                cdo.filesize = br.ReadInt64();
-                if (!Cache.ContainsKey(cdo.filename))
-                    Cache.Add(cdo.filename, cdo);
+                //A truncated cache keeps the entries read before its end
             }
 
 
