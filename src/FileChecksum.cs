@@ -175,20 +175,25 @@ namespace PelraNix
             }
             BinaryWriter bw = new BinaryWriter(fs);
 
-            bw.Write(fileheader);
-            bw.Write(Cache.Count);
-
-            foreach (CachedDataObj cdo in Cache.Values)
+            try
             {
-                bw.Write(cdo.filename);
-                bw.Write(cdo.realfilename);
-                bw.Write(cdo.checksum);
-                bw.Write(cdo.mtime.Ticks);
-                bw.Write(cdo.filesize);
-            }
+                bw.Write(fileheader);
+                bw.Write(Cache.Count);
 
-            bw.Close();
-            fs.Close();
+                foreach (CachedDataObj cdo in Cache.Values)
+                {
+                    bw.Write(cdo.filename);
+                    bw.Write(cdo.realfilename);
+                    bw.Write(cdo.checksum);
+                    bw.Write(cdo.mtime.Ticks);
+                    bw.Write(cdo.filesize);
+                }
+            }
+            finally
+            {
+                bw.Close();
+                fs.Close();
+            }
             try
             {
                 FileSecurity fSecurity = File.GetAccessControl(cacheFile);
