@@ -107,7 +107,7 @@ namespace PelraNix
                     for (int n = 0; n < num; n++)
                         checksumSB[n] = (char)((byte)checksumSB[n] ^ buffer[n]);
                 }
-                ((MemoryStream)fs).Close();
+                fs.Close();
 
                 checksum = checksumSB.ToString();
 
